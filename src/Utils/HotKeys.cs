@@ -1,10 +1,23 @@
 using System;
 using System.Runtime.Serialization;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Interop;
 
 namespace Utils
 {
+    public class HotKey
+    {
+        public Key Key { get; private set; }
+        public ModifierKeys ModifierKeys { get; private set; }
+
+        public HotKey(Key key, ModifierKeys modifierKeys)
+        {
+            Key = key;
+            ModifierKeys = modifierKeys;
+        }
+    }
+
     #region EVENTS
     /// <summary>
     /// HotKey is fixed at construction and read-only to handlers.

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using HookProc = BelsaTra.Utils.Win32Defs.HookProc;
 
 namespace Utils
 {
@@ -21,6 +22,33 @@ namespace Utils
         /// </summary>
         [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall)]
         internal static extern IntPtr CallNextHookEx(IntPtr p0, int nCode, UIntPtr wParam, IntPtr lParam);
+    }
+
+    public enum HookType
+    {
+        WH_MOUSE_LL = 14
+    }
+
+    public enum MouseMessage
+    {
+        WM_MOUSEMOVE = 0x200,
+        WM_LBUTTONDOWN = 0x201,
+        WM_LBUTTONUP = 0x202,
+        WM_RBUTTONDOWN = 0x204,
+        WM_RBUTTONUP = 0x205,
+        WM_MBUTTONDOWN = 0x207,
+        WM_MBUTTONUP = 0x208,
+        WM_MOUSEWHEEL = 0x20A
+    }
+
+    /// <summary>
+    /// The Win32 POINT.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MousePositionPoint
+    {
+        public int x;
+        public int y;
     }
 
     #region EVENT

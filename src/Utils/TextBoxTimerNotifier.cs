@@ -3,6 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 
 namespace Utils {
+	public delegate void TextBoxTimerListenerDelegate(string text);
+
 	public class TextBoxTimerNotifier {
 
 		TextBox textBoxControl;

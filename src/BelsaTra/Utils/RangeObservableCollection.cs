@@ -14,6 +14,15 @@ namespace BelsaTra.Utils
     {
         private bool _suppressNotification = false;
 
+        public RangeObservableCollection()
+        {
+        }
+
+        public RangeObservableCollection(IEnumerable<T> collection)
+            : base(collection)
+        {
+        }
+
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             // While suppressed, per-item events are dropped entirely, not queued.

@@ -47,7 +47,7 @@ namespace BelsaTra.Utils
 
         public string DebugName { get; set; }
 
-        public ObservableList<T> ObservableList => observableHelper.ObservableList;
+        public RangeObservableCollection<T> ObservableList => observableHelper.ObservableList;
 
         #region IList
 
@@ -708,13 +708,13 @@ namespace BelsaTra.Utils
                 Replace
             }
 
-            private ObservableList<T> observableList;
+            private RangeObservableCollection<T> observableList;
             private readonly SortedCollectionTs<T> parentCollection;
             private readonly Queue<EventItem> eventsQueue = new Queue<EventItem>();
             private bool reset;
 
             // created on first access for memory usage
-            public ObservableList<T> ObservableList => this.observableList ?? (this.observableList = new ObservableList<T>(this.parentCollection));
+            public RangeObservableCollection<T> ObservableList => this.observableList ?? (this.observableList = new RangeObservableCollection<T>(this.parentCollection));
 
             public ObservableHelper(SortedCollectionTs<T> parentCollection)
             {
