@@ -4,7 +4,8 @@ namespace Utils
 	{
 		private static bool IsTherePreviousTormeraVersionInstalled(string year)
 		{
-			return null != Microsoft.Win32.Registry.LocalMachine.OpenSubKey(string.Format(@"Software\BelsaTra\Tormera_{0}", year));
+			using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(string.Format(@"Software\BelsaTra\Tormera_{0}", year)))
+				return null != key;
 		}
 
         /// <summary>

@@ -31,7 +31,8 @@ namespace Utils
 
 				// Source and destination both use the 32-bit registry view, so they resolve in the
 				// same view; the source is opened read-only.
-				RegistryKey sourceKey = RegistryKey.OpenBaseKey(registryHive, RegistryView.Registry32).OpenSubKey(sourceRegistryPath);
+				using RegistryKey baseKey = RegistryKey.OpenBaseKey(registryHive, RegistryView.Registry32);
+				using RegistryKey sourceKey = baseKey.OpenSubKey(sourceRegistryPath);
 				if (sourceKey == null)
 				{
 					logger.Error("CopyValue: Missing source key");
@@ -40,8 +41,8 @@ namespace Utils
 
 				// An existing destination key is opened for writing; it is created only when
 				// missing.
-				RegistryKey destinationKey = RegistryKey.OpenBaseKey(registryHive, RegistryView.Registry32).OpenSubKey(destinationRegistryPath, RegistryKeyPermissionCheck.ReadWriteSubTree)
-				                             ?? RegistryKey.OpenBaseKey(registryHive, RegistryView.Registry32).CreateSubKey(destinationRegistryPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
+				using RegistryKey destinationKey = baseKey.OpenSubKey(destinationRegistryPath, RegistryKeyPermissionCheck.ReadWriteSubTree)
+				                             ?? baseKey.CreateSubKey(destinationRegistryPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 				if (destinationKey == null)
 				{
 					logger.Error("CopyValue: Cannot create destination key");
@@ -49,8 +50,8 @@ namespace Utils
 				}
 
 				// A missing value gives null here and is rejected before GetValueKind, which
-				// throws for a missing value.
-				object sourceValue = sourceKey.GetValue(sourceRegistryValue);
+				// throws for a missing value. Environment references are kept unexpanded.
+				object sourceValue = sourceKey.GetValue(sourceRegistryValue, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 				if (sourceValue == null)
 				{
 					logger.Error("CopyValue: Missing source value");
@@ -84,7 +85,8 @@ namespace Utils
 			// false with earlier writes left in place.
 			try
 			{
-				RegistryKey sourceKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey(sourcePath);
+				using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
+				using RegistryKey sourceKey = baseKey.OpenSubKey(sourcePath);
 				if (sourceKey == null)
 				{
 					logger.Error("CopyKey: Missing source key");
@@ -92,8 +94,8 @@ namespace Utils
 				}
 
 				// The hive is always HKCU, unlike CopyValue.
-				RegistryKey destinationKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey(destPath, RegistryKeyPermissionCheck.ReadWriteSubTree) ??
-				                             RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).CreateSubKey(destPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
+				using RegistryKey destinationKey = baseKey.OpenSubKey(destPath, RegistryKeyPermissionCheck.ReadWriteSubTree) ??
+				                             baseKey.CreateSubKey(destPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
 				if (destinationKey == null)
 				{
 					logger.Error("CopyKey: Cannot create destination key");
@@ -129,17 +131,17 @@ namespace Utils
 				if (ignoredValues != null && ignoredValues.Contains(valueName))
 					continue;
 
-				object objValue = sourceKey.GetValue(valueName);
+				object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 				RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
 				destinationKey.SetValue(valueName, objValue, valKind);
 			}
 
 			foreach (string sourceSubKeyName in sourceKey.GetSubKeyNames())
 			{
-				RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
+				using RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
 				// CreateSubKey opens the subkey if it already exists, so rerunning merges into the
 				// existing tree.
-				RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
+				using RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
 				CopyKeyInternal(sourceSubKey, destSubKey, ignoredValues);
 			}
 		}

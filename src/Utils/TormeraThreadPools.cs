@@ -46,7 +46,7 @@ namespace Utils
 			// The short-circuit makes this return true without touching the pool when enough slack
 			// exists.
 			return workerThreadsSpareCount - workerThreadsInUseCount >= MinAvailableWorkerThreads ||
-				ThreadPool.SetMinThreads(Math.Min((int)(workerThreadsSpareCount * MinWorkerThreadsEncreaseRatio), maxWorkerThreadsCount), ioThreadsSpareCount);
+				ThreadPool.SetMinThreads(Math.Min((int)Math.Ceiling(workerThreadsSpareCount * MinWorkerThreadsEncreaseRatio), maxWorkerThreadsCount), ioThreadsSpareCount);
 		}
 	}
 }

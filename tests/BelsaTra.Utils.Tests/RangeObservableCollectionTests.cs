@@ -25,7 +25,7 @@ namespace BelsaTra.Utils.Tests
         }
 
         [Fact]
-        public void AddRangeWithoutCleaningGrowsOrShrinks()
+        public void AddRangeWithoutCleaningFollowsTheGivenItems()
         {
             var collection = new RangeObservableCollection<int>(new[] { 1, 2 });
 
@@ -34,7 +34,10 @@ namespace BelsaTra.Utils.Tests
             collection.AddRangeWithoutCleaning(new[] { 3 });
             Assert.Equal(new[] { 3 }, collection);
             collection.AddRangeWithoutCleaning(new[] { 4 });
-            Assert.Equal(new[] { 3 }, collection);
+            Assert.Equal(new[] { 4 }, collection);
+            collection.AddRangeWithoutCleaning(new[] { 5, 6, 7 });
+            collection.AddRangeWithoutCleaning(new[] { 6, 8, 9, 1 });
+            Assert.Equal(new[] { 6, 8, 9, 1 }, collection);
         }
     }
 }

@@ -60,7 +60,11 @@ namespace BelsaTra.Utils.Tests
 
                 TormeraThreadPools.SetMinWorkerThreads(inUse + 1);
                 Assert.True(TormeraThreadPools.EnsureEnoughWorkerThreads());
-                Assert.Equal((int)((inUse + 1) * 1.5), MinWorkers());
+                Assert.Equal((int)Math.Ceiling((inUse + 1) * 1.5), MinWorkers());
+
+                TormeraThreadPools.SetMinWorkerThreads(1);
+                Assert.True(TormeraThreadPools.EnsureEnoughWorkerThreads());
+                Assert.Equal(2, MinWorkers());
             }
             finally
             {

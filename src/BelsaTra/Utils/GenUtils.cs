@@ -92,7 +92,7 @@ namespace BelsaTra.Utils
         {
             try
             {
-                FileStream stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using FileStream stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
                 ReadStreamBytes(stream, out bytes, out size);
                 return true;
             }
@@ -389,8 +389,7 @@ namespace BelsaTra.Utils
             string path = GetAppDir()+ "\\ProductPaths.ini";
             if (System.IO.File.Exists(path))
             {
-                // The reader is never disposed, so the file stays open until finalization.
-                var reader = new System.IO.StreamReader(path);
+                using var reader = new System.IO.StreamReader(path);
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
@@ -550,9 +549,8 @@ namespace BelsaTra.Utils
                     if (ct?.IsCancellationRequested == true)
                         return false;
 
-                    // Plain text Replace maps paths; it also replaces later occurrences of the
-                    // source text within a path, and a case mismatch leaves the path unchanged.
-                    Directory.CreateDirectory(dir.Replace(source, destination));
+                    // The path below the source is put under the destination.
+                    Directory.CreateDirectory(Path.Combine(destination, dir.Substring(source.Length).TrimStart('\\', '/')));
                 }
 
                 // files:
@@ -565,7 +563,7 @@ namespace BelsaTra.Utils
 
                     try
                     {
-                        File.Copy(fileName, fileName.Replace(source, destination), true);
+                        File.Copy(fileName, Path.Combine(destination, fileName.Substring(source.Length).TrimStart('\\', '/')), true);
                     }
                     catch (Exception)
                     {

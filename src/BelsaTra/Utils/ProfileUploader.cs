@@ -77,7 +77,7 @@ namespace BelsaTra.Utils
         {
             try
             {
-                var webReq = new WebClient();
+                using var webReq = new WebClient();
                 var ret = webReq.DownloadString("http://crash.tormera.example/should_upload_profile.php");
                 return true;
             }

@@ -50,9 +50,9 @@ namespace BelsaTra.Utils
 
         public void AddRangeWithoutCleaning(IEnumerable<T> list)
         {
-            // Only grows or only shrinks depending on which side is longer; with equal counts
-            // nothing changes. Each call raises normal per-item events.
-            if (this.Items.Count < list.Cast<T>().Count())
+            // Adds the given items that are missing, then removes the items the list lacks. Each
+            // call raises normal per-item events.
+            if (list.Any(iter => !this.Items.Contains(iter)))
             {
                 foreach (T iter in list)
                 {
@@ -60,7 +60,7 @@ namespace BelsaTra.Utils
                         Add(iter);
                 }
             }
-            else if (this.Items.Count > list.Cast<T>().Count())
+            if (this.Items.Any(iter => !list.Contains(iter)))
             {
                 // Collected first because removing while enumerating Items would invalidate the
                 // enumerator.

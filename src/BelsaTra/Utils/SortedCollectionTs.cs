@@ -932,7 +932,7 @@ namespace BelsaTra.Utils
                 this.LogStatus();
                 this.upgradeSw.Restart();
                 var result = this.real.TryEnterUpgradeableReadLock(timeout);
-                this.parentCollection.LogTemp($"EnteredUpgradeableReadLock {this.writeSw.Elapsed.TotalMilliseconds:0.##}");
+                this.parentCollection.LogTemp($"EnteredUpgradeableReadLock {this.upgradeSw.Elapsed.TotalMilliseconds:0.##}");
                 this.upgradeSw.Restart();
                 return result;
             }
