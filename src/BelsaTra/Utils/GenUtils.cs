@@ -538,6 +538,9 @@ namespace BelsaTra.Utils
 
         public static bool XCopy(string source, string destination, CancellationToken? ct=default(CancellationToken?))
         {
+            // The path below the source is put under the destination.
+            string TargetPath(string path) => Path.Combine(destination, path.Substring(source.Length).TrimStart('\\', '/'));
+
             try
             {
                 // create destination directory
@@ -549,8 +552,7 @@ namespace BelsaTra.Utils
                     if (ct?.IsCancellationRequested == true)
                         return false;
 
-                    // The path below the source is put under the destination.
-                    Directory.CreateDirectory(Path.Combine(destination, dir.Substring(source.Length).TrimStart('\\', '/')));
+                    Directory.CreateDirectory(TargetPath(dir));
                 }
 
                 // files:
@@ -563,7 +565,7 @@ namespace BelsaTra.Utils
 
                     try
                     {
-                        File.Copy(fileName, Path.Combine(destination, fileName.Substring(source.Length).TrimStart('\\', '/')), true);
+                        File.Copy(fileName, TargetPath(fileName), true);
                     }
                     catch (Exception)
                     {

@@ -52,32 +52,27 @@ namespace BelsaTra.Utils
         {
             // Adds the given items that are missing, then removes the items the list lacks. Each
             // call raises normal per-item events.
-            if (list.Any(iter => !this.Items.Contains(iter)))
+            foreach (T iter in list)
             {
-                foreach (T iter in list)
-                {
-                    if (!this.Items.Contains(iter))
-                        Add(iter);
-                }
+                if (!this.Items.Contains(iter))
+                    Add(iter);
             }
-            if (this.Items.Any(iter => !list.Contains(iter)))
+
+            // Collected first because removing while enumerating Items would invalidate the
+            // enumerator.
+            List<T> ItemToRemove = new List<T>();
+            foreach (T iter in this.Items)
             {
-                // Collected first because removing while enumerating Items would invalidate the
-                // enumerator.
-                List<T> ItemToRemove = new List<T>();
-                foreach (T iter in this.Items)
-                {
-                    if (!list.Contains(iter))
-                        ItemToRemove.Add(iter);
-                }
-
-                foreach (T iter in ItemToRemove)
-                {
-                    this.Remove(iter);
-                }
-
-                ItemToRemove.Clear();
+                if (!list.Contains(iter))
+                    ItemToRemove.Add(iter);
             }
+
+            foreach (T iter in ItemToRemove)
+            {
+                this.Remove(iter);
+            }
+
+            ItemToRemove.Clear();
         }
 
         public void RemoveRange(IEnumerable<T> list)
