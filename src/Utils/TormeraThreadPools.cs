@@ -10,8 +10,8 @@ namespace Utils
 		// ensure we have at least 2 slack worker threads so we are able to handle synchronously nested thread pool requests 
 		private const int MinAvailableWorkerThreads = 2;
 
-		// we always encrease the min worker thread count size at a minimum ratio of 1.5
-		private const double MinWorkerThreadsEncreaseRatio = 1.5;
+		// we always increase the min worker thread count size at a minimum ratio of 1.5
+		private const double MinWorkerThreadsIncreaseRatio = 1.5;
 
 		/// <summary>
 		/// Clamps the requested minimum to the pool maximum and keeps the current IO minimum
@@ -19,20 +19,20 @@ namespace Utils
 		/// </summary>
 		public static bool SetMinWorkerThreads(int workerThreadsCount)
 		{
-			int workerThreadsSpareCount, ioThreadsSpareCount;
-			ThreadPool.GetMinThreads(out workerThreadsSpareCount, out ioThreadsSpareCount);
+			int minWorkerThreadsCount, minIoThreadsCount;
+			ThreadPool.GetMinThreads(out minWorkerThreadsCount, out minIoThreadsCount);
 
 			int maxWorkerThreadsCount, maxIoThreadsCount;
 			ThreadPool.GetMaxThreads(out maxWorkerThreadsCount, out maxIoThreadsCount);
 
-			return ThreadPool.SetMinThreads(Math.Min(workerThreadsCount, maxWorkerThreadsCount), ioThreadsSpareCount);
+			return ThreadPool.SetMinThreads(Math.Min(workerThreadsCount, maxWorkerThreadsCount), minIoThreadsCount);
 		}
 
 		// make sure our thread pools always have enough spare worker threads to avoid unnecessary deadlocks 
 		public static bool EnsureEnoughWorkerThreads()
 		{
-			int workerThreadsSpareCount, ioThreadsSpareCount;
-			ThreadPool.GetMinThreads(out workerThreadsSpareCount, out ioThreadsSpareCount);
+			int minWorkerThreadsCount, minIoThreadsCount;
+			ThreadPool.GetMinThreads(out minWorkerThreadsCount, out minIoThreadsCount);
 
 			int maxWorkerThreadsCount, maxIoThreadsCount;
 			ThreadPool.GetMaxThreads(out maxWorkerThreadsCount, out maxIoThreadsCount);
@@ -45,8 +45,8 @@ namespace Utils
 			var workerThreadsInUseCount = maxWorkerThreadsCount - workerThreadsAvailableCount;
 			// The short-circuit makes this return true without touching the pool when enough slack
 			// exists.
-			return workerThreadsSpareCount - workerThreadsInUseCount >= MinAvailableWorkerThreads ||
-				ThreadPool.SetMinThreads(Math.Min((int)Math.Ceiling(workerThreadsSpareCount * MinWorkerThreadsEncreaseRatio), maxWorkerThreadsCount), ioThreadsSpareCount);
+			return minWorkerThreadsCount - workerThreadsInUseCount >= MinAvailableWorkerThreads ||
+				ThreadPool.SetMinThreads(Math.Min((int)Math.Ceiling(minWorkerThreadsCount * MinWorkerThreadsIncreaseRatio), maxWorkerThreadsCount), minIoThreadsCount);
 		}
 	}
 }
