@@ -21,7 +21,7 @@ namespace Utils
         /// Passes the message on to the next hook in the chain.
         /// </summary>
         [DllImport("user32.dll", CallingConvention = CallingConvention.StdCall)]
-        internal static extern IntPtr CallNextHookEx(IntPtr p0, int nCode, UIntPtr wParam, IntPtr lParam);
+        internal static extern IntPtr CallNextHookEx(IntPtr hHook, int nCode, UIntPtr wParam, IntPtr lParam);
     }
 
     public enum HookType

@@ -49,8 +49,8 @@ namespace Utils
 		{
 			uint id = uint.Parse(name2idMap[englishName]);
 			var name = new StringBuilder(1000);
-			uint unused = (uint)name.Capacity;
-			PdhLookupPerfNameByIndex(null, id, name, ref unused);
+			uint nameBufferSize = (uint)name.Capacity;
+			PdhLookupPerfNameByIndex(null, id, name, ref nameBufferSize);
 			return name.ToString();
 		}
 	}

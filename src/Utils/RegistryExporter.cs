@@ -74,11 +74,11 @@ namespace Utils
 			return value;
 		}
 
-		void ExportSubKeys(RegistryKey SubKey)
+		void ExportSubKeys(RegistryKey key)
 		{
-			foreach (string keyname in SubKey.GetSubKeyNames())
+			foreach (string keyname in key.GetSubKeyNames())
 			{
-				using (RegistryKey regKey = SubKey.OpenSubKey(keyname))
+				using (RegistryKey regKey = key.OpenSubKey(keyname))
 				{
 					ExportKey(regKey);
 				}

@@ -29,9 +29,9 @@ namespace BelsaTra.Utils
 
         public static object GetFieldValue(object obj, string name)
         {
-            var prop = GetField(obj, name);
+            var field = GetField(obj, name);
             // Throws NullReferenceException when no field with that name exists.
-            return prop.GetValue(obj);
+            return field.GetValue(obj);
         }
 
         public static FieldInfo GetField(object obj, string name)
