@@ -317,7 +317,7 @@ namespace BelsaTra.Utils
             try
             {
                 // get default browser
-                string reg_val = Microsoft.Win32.Registry.GetValue(@"HKEY_CLASSES_ROOT\http\shell\open\command", (string)null, null) as string;
+                string reg_val = Microsoft.Win32.Registry.GetValue(@"HKEY_CLASSES_ROOT\http\shell\open\command", null, null) as string;
                 if (String.IsNullOrEmpty(reg_val))
                     return browsers.none;
                 reg_val = reg_val.ToLower();
